@@ -19,12 +19,13 @@ using Xunit.Abstractions;
 
 namespace SelriRen.FateControls.Tests;
 
-/// <summary>Each test starts the plug-in in the example's scene, with the loader's config files it writes, and quits.</summary>
+/// <summary>Runs test classes in the order of their names.</summary>
 public sealed class ByName : ITestCollectionOrderer
 {
     public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections) => testCollections.OrderBy(collection => collection.DisplayName, StringComparer.Ordinal);
 }
 
+/// <summary>Each test starts the plug-in in the example's scene, with the loader's config files it writes, and quits.</summary>
 public abstract class Game : IDisposable
 {
     private static readonly string ConfigFolder = Path.Combine("BepInEx", "config");
