@@ -40,6 +40,7 @@ public abstract class Game : IDisposable
     protected static void Config(string guid, string text) => File.WriteAllText(Path.Combine(ConfigFolder, guid + ".cfg"), text);
     protected static string Destination(Scene scene) => scene.Agent.hasPath ? scene.Agent.destination.ToString() : "none";
     protected static InputAction Action(Scene scene, string name) => (InputAction)AccessTools.Field(typeof(MovementPlugin), name).GetValue(scene.Plugin);
+    protected static ref bool BrokerFlag(Scene scene, string name) => ref AccessTools.FieldRefAccess<InputBroker, bool>(scene.Broker, name);
     protected static int PatchCount() => Harmony.GetAllPatchedMethods().Count(method => Harmony.GetPatchInfo(method).Owners.Contains(MovementPlugin.Guid));
     public void Dispose() => Application.Quit();
 }
@@ -88,11 +89,11 @@ public sealed class MovementTests : Game
     public void KeysMoveAlongTheCamera()
     {
         Scene scene = new Scene();
-        AccessTools.FieldRefAccess<InputBroker, bool>(scene.Broker, "attackWhenInRange") = true;
-        AccessTools.FieldRefAccess<InputBroker, bool>(scene.Broker, "interactWhenInRange") = true;
+        BrokerFlag(scene, "attackWhenInRange") = true;
+        BrokerFlag(scene, "interactWhenInRange") = true;
         Assert.Equal(new[] { "(1.06, 0.00, 1.06)", "(1.50, 0.00, -0.00)", "(-1.06, 0.00, -1.06)", "none" }, new[] { "w", "wd", "s", "ws" }.Select(keys => { scene.Frame(keys); return Destination(scene); }));
-        Assert.False(AccessTools.FieldRefAccess<InputBroker, bool>(scene.Broker, "attackWhenInRange"));
-        Assert.False(AccessTools.FieldRefAccess<InputBroker, bool>(scene.Broker, "interactWhenInRange"));
+        Assert.False(BrokerFlag(scene, "attackWhenInRange"));
+        Assert.False(BrokerFlag(scene, "interactWhenInRange"));
     }
 
     [Fact]
@@ -125,7 +126,7 @@ public sealed class MovementTests : Game
         {
             on => InputBlocker.AnyBlockingUiMenuIsOpen = on,
             on => InventoryUI.IsDraggingItem = on,
-            on => AccessTools.FieldRefAccess<InputBroker, bool>(scene.Broker, "movementLocked") = on,
+            on => BrokerFlag(scene, "movementLocked") = on,
             on => scene.Player.attacking = on,
             on => scene.Player.casting = on,
             on => scene.Player.fishing = on,

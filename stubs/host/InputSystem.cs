@@ -72,5 +72,5 @@ public sealed class Keyboard
         anyKey.wasPressedThisFrame = !now.IsSubsetOf(held);
         held = now;
     }
-    internal bool IsHeld(string path) => held.Contains(path ?? "");
+    internal bool IsHeld(string path) => held.Contains(path);
 }
