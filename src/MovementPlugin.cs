@@ -57,7 +57,7 @@ public sealed class MovementPlugin : BaseUnityPlugin
         {
             ControlsCommon.Hook(harmony, typeof(MovementPlugin), typeof(InputBroker).FullName, nameof(InputBroker.ReadPressedInputs), null, nameof(Read));
             // Prefix on click-to-move: Move runs before the game's own parsing.
-            ControlsCommon.Hook(harmony, typeof(MovementPlugin), typeof(InputBroker).FullName, nameof(InputBroker.ParseClickToMove), $"{nameof(Move)}");
+            ControlsCommon.Hook(harmony, typeof(MovementPlugin), typeof(InputBroker).FullName, nameof(InputBroker.ParseClickToMove), nameof(Move));
             ControlsCommon.Hook(harmony, typeof(MovementPlugin), typeof(ProdigyPlayer).FullName, nameof(ProdigyPlayer.LocalClientCollectInput), nameof(Collect));
             Logger.LogInfo("FATE WASD 0.1.1 ready; standalone controls.");
         }
