@@ -157,17 +157,17 @@ public sealed class MovementPlugin : BaseUnityPlugin
 
     private static void Move(InputBroker __instance)
     {
-        MovementPlugin w = active;
-        if (w is null || !w.Owns()) return;
+        MovementPlugin plugin = active;
+        if (plugin is null || !plugin.Owns()) return;
         Player player = Player.PlayerChar;
         NavMeshAgent agent = Agent(__instance);
         if (player == null || agent == null || !agent.enabled || !agent.isOnNavMesh) return;
         // Each axis is -1, 0 or 1; opposite keys cancel out.
-        Vector2 wanted = new Vector2((w.right.IsPressed() ? 1 : 0) - (w.left.IsPressed() ? 1 : 0), (w.up.IsPressed() ? 1 : 0) - (w.down.IsPressed() ? 1 : 0));
+        Vector2 wanted = new Vector2((plugin.right.IsPressed() ? 1 : 0) - (plugin.left.IsPressed() ? 1 : 0), (plugin.up.IsPressed() ? 1 : 0) - (plugin.down.IsPressed() ? 1 : 0));
         bool allowed = wanted.sqrMagnitude > .01f && !ControlsCommon.Blocked && __instance.LocalInputBehavior == InputBroker.InputBehavior.User && __instance.ActiveInputMode == InputBroker.InputMode.Player && !Locked(__instance) && !player.PerformingAttack() && !player.PerformingCast() && !player.Fishing();
         // The path is reset only when this mod started the movement, so click-to-move destinations
         // survive.
-        if (!allowed) { if (w.moving) agent.ResetPath(); w.moving = false; return; }
+        if (!allowed) { if (plugin.moving) agent.ResetPath(); plugin.moving = false; return; }
         Camera camera = ProdigyCamera.GameCamera;
         if (camera == null) return;
         Transform cameraTransform = camera.transform;
@@ -181,16 +181,16 @@ public sealed class MovementPlugin : BaseUnityPlugin
         // Cancels pending attack and interact targets so the move is not overridden by walking to
         // an enemy or object.
         Attack(__instance) = false; Interact(__instance) = false;
-        __instance.SetMoveDestination(sample.position); w.moving = true;
+        __instance.SetMoveDestination(sample.position); plugin.moving = true;
     }
 
     // Runs before the player's input is collected for multiplayer.
     private static bool Collect(ProdigyPlayer __instance)
     {
-        MovementPlugin w = active;
+        MovementPlugin plugin = active;
         // Takes over only while this mod is moving and input is blocked; otherwise the game's own
         // collection runs.
-        if (w is null || !w.Owns() || !w.moving || !InputBlocker.Blocked) return true;
+        if (plugin is null || !plugin.Owns() || !plugin.moving || !InputBlocker.Blocked) return true;
         InputBroker broker = SingletonBehaviour<InputBroker>.Instance;
         if (broker == null) return true;
         NavMeshAgent agent = Agent(broker);
